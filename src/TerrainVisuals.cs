@@ -23,7 +23,7 @@ internal static class TerrainVisuals
  internal static void Refresh()
  {
   Painted.RemoveWhere(hm=>!hm);
-  foreach(var hm in Heightmap.GetAllHeightmaps().ToArray())if(hm&&(Painted.Contains(hm)||IxrevioAreas.Intersects(hm.transform.position,hm.m_width*hm.m_scale*.7072f)))hm.RebuildRenderMesh();
+  foreach(var hm in Heightmap.GetAllHeightmaps())if(hm&&(Painted.Contains(hm)||IxrevioAreas.Intersects(hm.transform.position,hm.m_width*hm.m_scale*.7072f)))hm.RebuildRenderMesh();
  }
  /// <summary>
  /// Stopping is set, so Contains is false and each painted tile comes back native.
