@@ -4,14 +4,14 @@ namespace MelsaNex;
 internal sealed class BoundaryVisuals
 {
  GameObject? root;Mesh? mesh;Material? material;Texture2D? texture;float radius;static bool warnedShader;
- internal bool Visible=>(bool)root&&root!.activeSelf;internal GameObject? Root=>root;
+ internal bool Visible=>root&&root!.activeSelf;internal GameObject? Root=>root;
  internal void Sync(IxrevioWard? ward)
  {
   // Any failed condition only hides the dome; the built objects are kept so a later Sync can show
   // them again without rebuilding.
   if(ward==null||ward.Area==null||!ward.Enabled||Plugin.Stopping
    ||Application.isBatchMode||SystemInfo.graphicsDeviceType==UnityEngine.Rendering.GraphicsDeviceType.Null
-   ||Heightmap.FindBiome(ward.transform.position)!=Heightmap.Biome.Mountain){if((bool)root)root!.SetActive(false);return;}
+   ||Heightmap.FindBiome(ward.transform.position)!=Heightmap.Biome.Mountain){if(root)root!.SetActive(false);return;}
   // When no shader is found, Create leaves root null, so every Sync tries again; the static flag
   // keeps the warning to one per session.
   if(!root&&!Create(ward.Area))return;
@@ -23,7 +23,7 @@ internal sealed class BoundaryVisuals
  }
  bool Create(PrivateArea area)
  {
-  float ar=area.m_radius;Shader?shader=null;foreach(Material m in area.m_model.sharedMaterials)if((bool)m&&(bool)m.shader&&m.shader.name=="Standard"){shader=m.shader;break;}
+  float ar=area.m_radius;Shader?shader=null;foreach(Material m in area.m_model.sharedMaterials)if(m&&m.shader&&m.shader.name=="Standard"){shader=m.shader;break;}
   if(!shader)shader=Shader.Find("Standard");if(!shader){if(!warnedShader){Debug.LogWarning("[IXREVIO Green house] Transparent boundary shader unavailable; visual disabled, gameplay unchanged.");warnedShader=true;}return false;}
   // Ignore Raycast keeps the dome out of default raycasts; layer 0 is the fallback if that layer
   // name is missing.
@@ -62,5 +62,5 @@ internal sealed class BoundaryVisuals
  /// <summary>
  /// Fields are nulled so a later Sync builds everything anew.
  /// </summary>
- internal void Dispose(){if((bool)root)UnityEngine.Object.Destroy(root);if((bool)mesh)UnityEngine.Object.Destroy(mesh);if((bool)material)UnityEngine.Object.Destroy(material);if((bool)texture)UnityEngine.Object.Destroy(texture);root=null;mesh=null;material=null;texture=null;}
+ internal void Dispose(){if(root)UnityEngine.Object.Destroy(root);if(mesh)UnityEngine.Object.Destroy(mesh);if(material)UnityEngine.Object.Destroy(material);if(texture)UnityEngine.Object.Destroy(texture);root=null;mesh=null;material=null;texture=null;}
 }

@@ -67,7 +67,7 @@ internal static class NightGrowth
   if (Plugin.Stopping || !c || c.GetComponent<NightGrowthState>()) return;
   // Plants are judged by Crop and other components by CultivatedGourd; an object never gets a
   // second state.
-  if (((object)(c as Plant) is Plant crop ? Crop(crop) : CultivatedGourd(c))) c.gameObject.AddComponent<NightGrowthState>();
+  if (c is Plant crop ? Crop(crop) : CultivatedGourd(c)) c.gameObject.AddComponent<NightGrowthState>();
  }
  internal static void Clear()
  {
@@ -171,7 +171,7 @@ internal sealed class NightGrowthState : MonoBehaviour
   {
    // E.g. realElapsed .5 caps game time at .6 s; at rate .2 that earns .12 s.
    double sixty = realElapsed * 1.1 + .05d;
-   float earned = (float)(Math.Min(elapsed, sixty) * Math.Min((double)previousRate, (double)rate));
+   float earned = (float)(Math.Min(elapsed, sixty) * Math.Min(previousRate, rate));
    if (earned > 0 && !float.IsNaN(earned) && !float.IsInfinity(earned))
    {
     // Gourd vines store their bonus in the vine progress key instead.

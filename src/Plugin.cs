@@ -145,7 +145,7 @@ internal static class Registration
             // copies the game spawns.
             var storage = new GameObject("IXREVIO Prefab Storage"); storage.SetActive(false); storage.transform.SetParent(__instance.transform, false);
             var ward = UnityEngine.Object.Instantiate(source, storage.transform, false); ward.name = "IXREVIO_GreenhouseWard";
-            var resources = ((Component)__instance).gameObject.AddComponent<IxrevioSceneResources>(); resources.Prefab = ward; Owner = resources;
+            var resources = __instance.gameObject.AddComponent<IxrevioSceneResources>(); resources.Prefab = ward; Owner = resources;
             var area = ward.GetComponent<PrivateArea>(); area.m_name = "Ixrevio's greenhouse"; area.m_radius = 12; area.m_enabledByDefault = false;
             var piece = ward.GetComponent<Piece>();
             piece.m_name = "Ixrevio's greenhouse";
