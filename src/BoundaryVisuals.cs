@@ -23,11 +23,11 @@ internal sealed class BoundaryVisuals
  }
  bool Create(PrivateArea area)
  {
-  float ar=area.m_radius;Shader?shader=null;foreach(Material m in area.m_model.sharedMaterials)if(m&&m.shader&&m.shader.name=="Standard"){shader=m.shader;break;}
+  Shader?shader=null;foreach(Material m in area.m_model.sharedMaterials)if(m&&m.shader&&m.shader.name=="Standard"){shader=m.shader;break;}
   if(!shader)shader=Shader.Find("Standard");if(!shader){if(!warnedShader){Debug.LogWarning("[IXREVIO Green house] Transparent boundary shader unavailable; visual disabled, gameplay unchanged.");warnedShader=true;}return false;}
   // Ignore Raycast keeps the dome out of default raycasts; layer 0 is the fallback if that layer
   // name is missing.
-  radius=ar;root=new GameObject("IXREVIO persistent greenhouse haze (local visual only)");int layer=LayerMask.NameToLayer("Ignore Raycast");root.layer=layer>=0?layer:0;
+  radius=area.m_radius;root=new GameObject("IXREVIO persistent greenhouse haze (local visual only)");int layer=LayerMask.NameToLayer("Ignore Raycast");root.layer=layer>=0?layer:0;
   // 25 rings of 49 vertices give 1225; the seam column is duplicated so u runs from 0 to 1. 24×48
   // quads × 12 indices make two triangles per quad on each side.
   mesh=new Mesh{name="MelsaNex boundary sphere"};var vertices=new Vector3[1225];var uvs=new Vector2[vertices.Length];var triangles=new int[24*48*12];int t=0;
@@ -52,7 +52,7 @@ internal sealed class BoundaryVisuals
   material.DisableKeyword("_ALPHATEST_ON");material.DisableKeyword("_ALPHAPREMULTIPLY_ON");material.EnableKeyword("_ALPHABLEND_ON");
   material.SetColor("_Color",Color.white);material.SetFloat("_Metallic",0);material.SetFloat("_Glossiness",0);material.renderQueue=3000;
   root.AddComponent<MeshFilter>().sharedMesh=mesh;var r=root.AddComponent<MeshRenderer>();r.sharedMaterial=material;r.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;r.receiveShadows=false;
-  root.transform.localScale=Vector3.one*ar;return true;
+  root.transform.localScale=Vector3.one*radius;return true;
  }
  /// <summary>
  /// Gaussian blob; dx wraps across u, so blobs continue over the seam, e.g. u=.98 and x=.02 give

@@ -377,7 +377,6 @@ namespace MelsaNex
             {
                 int ia = boundaryTriangles[i], ib = boundaryTriangles[i + 1], ic = boundaryTriangles[i + 2];
                 Vector3 a = ordered[ia], b = ordered[ib], c = ordered[ic];
-                float longest = Mathf.Max(Vector3.Distance(a, b), Mathf.Max(Vector3.Distance(b, c), Vector3.Distance(c, a)));
                 int divisions = 24;
                 // A zero weight means the sample lies on an edge, so it goes through edgePoint to
                 // match the neighbouring triangle exactly.

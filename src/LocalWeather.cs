@@ -35,8 +35,8 @@ internal static class LocalWeather
   // Throwing here trips VisualsFailed in TickVisuals.
   if(!IxrevioAreas.HasAny||!EnvMan.instance||!Player.m_localPlayer)return;if(CurrentParticles==null||CurrentEnvironment==null)throw new MissingFieldException("Native weather particle fields changed.");
   // Only wet, freezing or snow-building weather is filtered.
-  var env=CurrentEnvironment==null?null:CurrentEnvironment.GetValue(EnvMan.instance)as EnvSetup;if(env==null||(!env.m_isWet&&!env.m_isFreezing&&env.m_snowBuildup<=0))return;
-  var roots=CurrentParticles==null?null:CurrentParticles.GetValue(EnvMan.instance)as GameObject[];
+  var env=CurrentEnvironment.GetValue(EnvMan.instance)as EnvSetup;if(env==null||(!env.m_isWet&&!env.m_isFreezing&&env.m_snowBuildup<=0))return;
+  var roots=CurrentParticles.GetValue(EnvMan.instance)as GameObject[];
   // The system list is rebuilt only when the root array reference changes, and it includes
   // inactive children.
   if(roots!=LastRoots){Systems.Clear();Buffers.Clear();LastRoots=roots;if(roots!=null)foreach(var r in roots)if(r)Systems.AddRange(r.GetComponentsInChildren<ParticleSystem>(true));}

@@ -52,9 +52,8 @@ internal static class NightGrowth
  internal static bool Crop(Plant p) => p && p.m_grownPrefabs != null && Utils.GetPrefabName(p.gameObject) != "SmeagsPumpkin_SwampTowerVinePlant" && HasPickableStage(p.m_grownPrefabs);
  static bool HasPickableStage(GameObject[] prefabs)
  {
-  var type = GourdType;
   foreach (var prefab in prefabs)
-   if (prefab && (prefab.GetComponent<Pickable>() || (type != null && prefab.GetComponent(type)))) return true;
+   if (prefab && (prefab.GetComponent<Pickable>() || (GourdType != null && prefab.GetComponent(GourdType)))) return true;
   return false;
  }
  internal static bool CultivatedGourd(Component c)
@@ -113,9 +112,9 @@ internal static class NightPlantElapsed
 [HarmonyPatch]
 internal static class NightGourdAttach
 {
- static System.Reflection.MethodInfo Find() => AccessTools.Method(NightGrowth.GourdType, "Awake");
+ static MethodInfo Find() => AccessTools.Method(NightGrowth.GourdType, "Awake");
  static bool Prepare() => Find() != null;
- static System.Reflection.MethodBase TargetMethod() => Find();
+ static MethodBase TargetMethod() => Find();
  static void Postfix(Component __instance) => NightGrowth.Attach(__instance);
 }
 
