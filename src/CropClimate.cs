@@ -39,8 +39,8 @@ internal static class CropClimate
  /// Only the straight-up probe of length 8 inside an area is treated as clear; every other ray goes
  /// to Physics.Raycast unchanged.
  /// </summary>
- static bool RoofRay(Vector3 origin,Vector3 direction,float distance,int layer,QueryTriggerInteraction triggers)
- { if(direction==Vector3.up&&Math.Abs(distance-8)<.001f&&IxrevioAreas.Contains(origin))return false; return Physics.Raycast(origin,direction,distance,layer,triggers); }
+ static bool RoofRay(Vector3 origin,Vector3 direction,float distance,int layerMask,QueryTriggerInteraction triggers)
+ { if(direction==Vector3.up&&Math.Abs(distance-8)<.001f&&IxrevioAreas.Contains(origin))return false; return Physics.Raycast(origin,direction,distance,layerMask,triggers); }
  static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
  {
   var code=instructions.ToList();MethodInfo ray=AccessTools.Method(typeof(Physics),nameof(Physics.Raycast),new[]{typeof(Vector3),typeof(Vector3),typeof(float),typeof(int),typeof(QueryTriggerInteraction)});

@@ -338,8 +338,8 @@ namespace MelsaNex
                         System.Func<Vector3, Vector3> normal = w => (normals[ia] * w.x + normals[ib] * w.y + normals[ic] * w.z).normalized;
                         System.Func<Vector3, Vector2> imageUv = w => uv[ia] * w.x + uv[ib] * w.y + uv[ic] * w.z;
                         Vector3 A = position(wa), B = position(wb), C = position(wc);
-                        int wood = seam ? robeIndex : hood && sub != 0 && HairCut((A + B + C) / 3f) > .4f ? goldIndex : sub;
-                        output.Add(A, B, C, normal(wa), normal(wb), normal(wc), seam ? WoodUV(A) : imageUv(wa), seam ? WoodUV(B) : imageUv(wb), seam ? WoodUV(C) : imageUv(wc), wood, hood || seam);
+                        int submesh = seam ? robeIndex : hood && sub != 0 && HairCut((A + B + C) / 3f) > .4f ? goldIndex : sub;
+                        output.Add(A, B, C, normal(wa), normal(wb), normal(wc), seam ? WoodUV(A) : imageUv(wa), seam ? WoodUV(B) : imageUv(wb), seam ? WoodUV(C) : imageUv(wc), submesh, hood || seam);
                     });
                 }
             }
@@ -383,9 +383,9 @@ namespace MelsaNex
                 System.Func<Vector3, Vector3> sample = w => sculpt(w.x == 0 ? edgePoint(ib, ic, w.z) : w.y == 0 ? edgePoint(ia, ic, w.z) : w.z == 0 ? edgePoint(ia, ib, w.y) : a * w.x + b * w.y + c * w.z);
                 Grid(divisions, (wa, wb, wc) => {
                     Vector3 A = sample(wa), B = sample(wb), C = sample(wc), centre = (A + B + C) / 3f;
-                    int wood = Brooch(centre) > .25f ? goldIndex :
+                    int submesh = Brooch(centre) > .25f ? goldIndex :
                         Cut(centre) > .48f ? darkIndex : centre.y < 1.82f ? robeIndex : faceIndex;
-                    output.Add(A, B, C, Vector3.forward, Vector3.forward, Vector3.forward, WoodUV(A), WoodUV(B), WoodUV(C), wood, true);
+                    output.Add(A, B, C, Vector3.forward, Vector3.forward, Vector3.forward, WoodUV(A), WoodUV(B), WoodUV(C), submesh, true);
                 });
             }
             // Flat normals of every carved corner at the same rounded position are summed, giving
@@ -397,7 +397,7 @@ namespace MelsaNex
                 boundarySum[key] = sum + output.n[i];
             }
             for (int i = boundarySurfaceStart; i < output.v.Count; i++) output.n[i] = boundarySum[Key(output.v[i])].normalized;
-            var chamferedOutput = new Surface(output.triangles.Length); var remap = new int[output.v.Count];
+            var weldedOutput = new Surface(output.triangles.Length); var remap = new int[output.v.Count];
             var existing = new Dictionary<Vector2Int, int>();
             for (int i = 0; i < output.v.Count; i++)
             {
@@ -408,13 +408,13 @@ namespace MelsaNex
                 if (i >= boundarySurfaceStart && existing.TryGetValue(pointKey, out int at)) remap[i] = at;
                 else
                 {
-                    at = chamferedOutput.v.Count; remap[i] = at;
-                    chamferedOutput.v.Add(point); chamferedOutput.n.Add(output.n[i]); chamferedOutput.uv.Add(output.uv[i]);
+                    at = weldedOutput.v.Count; remap[i] = at;
+                    weldedOutput.v.Add(point); weldedOutput.n.Add(output.n[i]); weldedOutput.uv.Add(output.uv[i]);
                     if (i >= boundarySurfaceStart) existing[pointKey] = at;
                 }
             }
-            for (int sub = 0; sub < output.triangles.Length; sub++) foreach (int i in output.triangles[sub]) chamferedOutput.triangles[sub].Add(remap[i]);
-            output = chamferedOutput;
+            for (int sub = 0; sub < output.triangles.Length; sub++) foreach (int i in output.triangles[sub]) weldedOutput.triangles[sub].Add(remap[i]);
+            output = weldedOutput;
             for (int i = boundarySurfaceStart; i < output.v.Count; i++)
             {
                 Vector3 point = output.v[i]; float boundaryDistance = float.MaxValue;
@@ -487,11 +487,11 @@ namespace MelsaNex
                 // The face material also loses its normal map, so only the mesh normals shape it.
                 if (homogeneousFace.HasProperty("_BumpMap")) homogeneousFace.SetTexture("_BumpMap", null);
                 homogeneousFace.DisableKeyword("_NORMALMAP");
-                Material warpaint = Wood(source, Color.white, "IXREVIO matching robe grain", resources);
+                Material robeGrain = Wood(source, Color.white, "IXREVIO matching robe grain", resources);
                 // The four materials are appended in submesh order gold, face, dark, robe. They
                 // land on goldIndex through robeIndex only while the renderer has one material per
                 // native submesh.
-                model.sharedMaterials = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(mats, new[] { golden, homogeneousFace, solidDark, warpaint }));
+                model.sharedMaterials = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(mats, new[] { golden, homogeneousFace, solidDark, robeGrain }));
                 filter.sharedMesh = mesh; model.enabled = true;
                 UnityEngine.Debug.Log("[IXREVIO Green house] Continuous full-face replacement: " + faceTriangles + " native face triangles replaced, " + ordered.Count + " shared boundary points, " + output.v.Count + " vertices; original body emission and snow materials retained.");
             }

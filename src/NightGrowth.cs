@@ -169,8 +169,8 @@ internal sealed class NightGrowthState : MonoBehaviour
   if (sampled && owner == previousOwner && previousEligible && eligible && elapsed > 0 && realElapsed > 0 && realElapsed <= 2.5)
   {
    // E.g. realElapsed .5 caps game time at .6 s; at rate .2 that earns .12 s.
-   double sixty = realElapsed * 1.1 + .05d;
-   float earned = (float)(Math.Min(elapsed, sixty) * Math.Min(previousRate, rate));
+   double cap = realElapsed * 1.1 + .05d;
+   float earned = (float)(Math.Min(elapsed, cap) * Math.Min(previousRate, rate));
    if (earned > 0 && !float.IsNaN(earned) && !float.IsInfinity(earned))
    {
     // Gourd vines store their bonus in the vine progress key instead.
