@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics.CodeAnalysis;
 using UnityEngine;
 namespace MelsaNex;
 internal sealed class BoundaryVisuals
@@ -9,9 +10,7 @@ internal sealed class BoundaryVisuals
  {
   // Any failed condition only hides the dome; the built objects are kept so a later Sync can show
   // them again without rebuilding.
-  if(ward==null||ward.Area==null||!ward.Enabled||Plugin.Stopping
-   ||Application.isBatchMode||SystemInfo.graphicsDeviceType==UnityEngine.Rendering.GraphicsDeviceType.Null
-   ||Heightmap.FindBiome(ward.transform.position)!=Heightmap.Biome.Mountain){if(root)root!.SetActive(false);return;}
+  if(!Shows(ward)){if(root)root!.SetActive(false);return;}
   // When no shader is found, Create leaves root null, so every Sync tries again; the static flag
   // keeps the warning to one per session.
   if(!root&&!Create(ward.Area))return;
@@ -21,6 +20,13 @@ internal sealed class BoundaryVisuals
   if(radius!=ward.Area.m_radius){radius=ward.Area.m_radius;root.transform.localScale=Vector3.one*radius;}
   root.SetActive(true);
  }
+ /// <summary>
+ /// A ward's local visuals, the dome and the sunlight, show only while it is enabled on Mountain and
+ /// the plug-in runs with a graphics device outside batch mode.
+ /// </summary>
+ internal static bool Shows([NotNullWhen(true)]IxrevioWard? ward)=>!(ward==null||ward.Area==null||!ward.Enabled||Plugin.Stopping
+   ||Application.isBatchMode||SystemInfo.graphicsDeviceType==UnityEngine.Rendering.GraphicsDeviceType.Null
+   ||Heightmap.FindBiome(ward.transform.position)!=Heightmap.Biome.Mountain);
  bool Create(PrivateArea area)
  {
   Shader?shader=null;foreach(Material m in area.m_model.sharedMaterials)if(m&&m.shader&&m.shader.name=="Standard"){shader=m.shader;break;}

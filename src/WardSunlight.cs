@@ -6,9 +6,7 @@ internal sealed class WardSunlight
  internal void Sync(IxrevioWard? ward)
  {
   // Any failed condition only hides the light; it is kept so a later Sync can show it again.
-  if(ward==null||ward.Area==null||!ward.Enabled||Plugin.Stopping
-   ||Application.isBatchMode||SystemInfo.graphicsDeviceType==UnityEngine.Rendering.GraphicsDeviceType.Null
-   ||Heightmap.FindBiome(ward.transform.position)!=Heightmap.Biome.Mountain){if(root)root!.SetActive(false);return;}
+  if(!BoundaryVisuals.Shows(ward)){if(root)root!.SetActive(false);return;}
   if(!root){root=new GameObject("IXREVIO greenhouse sunlight (local visual only)");light=root.AddComponent<Light>();light.type=LightType.Point;light.color=new Color(1f,.88f,.66f);light.intensity=1.2f;}
   // The warm light reaches as far as the ward does.
   root!.transform.position=ward.transform.position;light!.range=ward.Area.m_radius;root.SetActive(true);
