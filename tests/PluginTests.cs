@@ -11,7 +11,8 @@ public class LoadTests : World
     public void LoadingBindsTheBonusAndPatchesAndUnloadingRemovesThePatches()
     {
         var bonus = Plugin.Config.Bind("Night growth", "BonusPercent", 0f);
-        Assert.Equal((20f, 0f, 100f), (bonus.Value, ((AcceptableValueRange<float>)bonus.Description.AcceptableValues).MinValue, ((AcceptableValueRange<float>)bonus.Description.AcceptableValues).MaxValue));
+        var range = (AcceptableValueRange<float>)bonus.Description.AcceptableValues;
+        Assert.Equal((20f, 0f, 100f), (bonus.Value, range.MinValue, range.MaxValue));
         Assert.Contains("privolio.MelsaNex", Harmony.GetPatchInfo(AccessTools.Method(typeof(Plant), nameof(Plant.UpdateHealth))).Owners);
 
         Object.Destroy(Loader);
